@@ -1,0 +1,8 @@
+namespace ClockWithID
+{
+    public class FailData
+    {
+        public string function = "";
+        public string error = "";
+    }
+}
