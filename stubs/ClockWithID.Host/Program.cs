@@ -17,7 +17,7 @@ PrintScreen();
 string line;
 while ((line = Console.ReadLine()) != null)
 {
-	string[] words = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+	string[] words = line.Trim().Split(' ', line.StartsWith("type") || line.StartsWith("pick") ? 3 : 2, StringSplitOptions.RemoveEmptyEntries);
 	if (words.Length == 0)
 		continue;
 	Console.WriteLine("> " + line.Trim());
