@@ -132,7 +132,7 @@ void PrintScreen()
 			Label label => label.Text,
 			Entry entry => "entry " + NameOf(entry) + ": " + (string.IsNullOrEmpty(entry.Text) ? "(" + entry.Placeholder + ")" : entry.IsPassword ? new string('*', entry.Text.Length) : entry.Text),
 			Picker picker => "picker " + NameOf(picker) + ": " + string.Join(" | ", picker.Items.Select((item, i) => i == picker.SelectedIndex ? i + ":>" + item + "<" : i + ":" + item)),
-			Switch toggle => "switch " + (NameOf(toggle) ?? "") + ": " + (toggle.IsToggled ? "on" : "off"),
+			Switch toggle => ("switch " + NameOf(toggle)).TrimEnd() + ": " + (toggle.IsToggled ? "on" : "off"),
 			Button button => "button " + button.Text + (button.IsEnabled ? "" : " (disabled)"),
 			_ => null
 		};
