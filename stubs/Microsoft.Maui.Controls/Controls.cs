@@ -1,7 +1,6 @@
 // Stand-in for Microsoft.Maui.Controls (MAUI can't be had here): the members Clock with ID calls.
 // Properties hold their values and nothing is drawn; events fire from the stand-in's own calls
 // (Button.SendClicked, Entry.SendCompleted, Picker.SelectedIndex, Switch.IsToggled).
-using System.Collections;
 using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls
