@@ -90,15 +90,8 @@ namespace Microsoft.Maui.Controls.Xaml
 				if (name.Contains('.'))
 				{
 					PropertyInfo property = type.GetProperty(name.Substring(name.IndexOf('.') + 1));
-					object current = property.GetValue(target);
 					foreach (XElement item in child.Elements())
-					{
-						object value = Create(item, context);
-						if (current is IList list && !(value is IList))
-							list.Add(value);
-						else
-							property.SetValue(target, value);
-					}
+						AddOrSet(target, property, Create(item, context));
 				}
 				else if (target is ResourceDictionary resources)
 				{
@@ -109,15 +102,20 @@ namespace Microsoft.Maui.Controls.Xaml
 				else
 				{
 					PropertyInfo property = type.GetProperty(type.GetCustomAttribute<ContentPropertyAttribute>(true).Name);
-					object value = Create(child, context);
-					if (property.GetValue(target) is IList list)
-						list.Add(value);
-					else
-						property.SetValue(target, value);
+					AddOrSet(target, property, Create(child, context));
 				}
 			}
 			if (target is ResourceDictionary)
 				context.Dictionaries.RemoveAt(context.Dictionaries.Count - 1);
+		}
+
+		// A collection property takes each child as an item; any other property is set to it.
+		static void AddOrSet(object target, PropertyInfo property, object value)
+		{
+			if (property.GetValue(target) is IList list && !(value is IList))
+				list.Add(value);
+			else
+				property.SetValue(target, value);
 		}
 
 		static object Create(XElement element, Context context)
