@@ -63,6 +63,8 @@ string Run(string[] words)
 				return "Button " + button.Text + " is disabled";
 			button.SendClicked();
 			return null;
+		case ("type" or "enter", Entry { IsEnabled: false }):
+			return "Entry " + words[1] + " is disabled";
 		case ("type", Entry entry):
 			entry.Text = argument;
 			return null;
@@ -130,7 +132,7 @@ void PrintScreen()
 		{
 			Label label when label.FormattedText != null => string.Concat(label.FormattedText.Spans.Select(s => s.Text)),
 			Label label => label.Text,
-			Entry entry => "entry " + NameOf(entry) + ": " + (string.IsNullOrEmpty(entry.Text) ? "(" + entry.Placeholder + ")" : entry.IsPassword ? new string('*', entry.Text.Length) : entry.Text),
+			Entry entry => "entry " + NameOf(entry) + ": " + (string.IsNullOrEmpty(entry.Text) ? "(" + entry.Placeholder + ")" : entry.IsPassword ? new string('*', entry.Text.Length) : entry.Text) + (entry.IsEnabled ? "" : " (disabled)"),
 			Picker picker => "picker " + NameOf(picker) + ": " + string.Join(" | ", picker.Items.Select((item, i) => i == picker.SelectedIndex ? i + ":>" + item + "<" : i + ":" + item)),
 			Switch toggle => ("switch " + NameOf(toggle)).TrimEnd() + ": " + (toggle.IsToggled ? "on" : "off"),
 			Button button => "button " + button.Text + (button.IsEnabled ? "" : " (disabled)"),
