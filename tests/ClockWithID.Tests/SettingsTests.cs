@@ -86,6 +86,26 @@ public class SettingsTests
 		harness.Tap("btnSave", 1);
 		Assert.Contains("Alert: Communications Problem: Customer server not found", harness.Output);
 		Assert.Equal("", App.mp.m_szServer);
+
+		harness.Find<Entry>("tbID", 1).SendCompleted();
+		AppHarness.WaitForPopups();
+		Assert.Equal(2, harness.Output.Split("Alert: Communications Problem").Length - 1);
+		Assert.True(harness.Find<Entry>("tbID", 1).IsEnabled);
+	}
+
+	[Fact]
+	public void ImportSettingsWithNoPinKeepsTheCompanyPin()
+	{
+		using var harness = AppHarness.Imported();
+		harness.Query("insert into tablet_setups select '1002', Server, Project, Timeout, Method, Name, Colour, Image, '', InColour, OutColour, "
+			+ "FrontImage, FrontText, Client, ClockingMethod, BreakButtons, VisitorButtons, Sound, DirectionCheck from tablet_setups");
+		harness.Tap("btnImport", 1);
+		harness.Type("tbID", "1002", 1);
+		harness.Tap("btnSave", 1);
+
+		Assert.Equal(2, harness.Output.Split("Toast: Customer settings imported successfully").Length - 1);
+		Assert.Equal("1234", App.mp.m_szPIN);
+		Assert.Equal("1234", Preferences.Default.Get("PIN", ""));
 	}
 
 	[Fact]

@@ -60,6 +60,7 @@ public partial class import : ContentPage
     }
     public bool HandleFail()
     {
+        tbID.IsEnabled = true;
         DisplayAlert("Communications Problem", "Customer server not found", "Close");
         return (true);
     }
@@ -98,11 +99,9 @@ public partial class import : ContentPage
         App.mp.m_szServer = szIP;
         App.mp.m_nProject = App.mp.Int32Parse(szProject);
         App.mp.m_nTimeOut = App.mp.Int32Parse(szTimeout);
-        App.mp.m_szPIN = szTimeout;
         Preferences.Default.Set("IPAddress", App.mp.m_szServer);
         Preferences.Default.Set("Project", szProject);
         Preferences.Default.Set("TimeOut", szTimeout);
-        Preferences.Default.Set("PIN", szTimeout);
         if (EmployeeClockingMethod == "Dropdown With PIN")
         {
             App.mp.m_nMethod = 2;
