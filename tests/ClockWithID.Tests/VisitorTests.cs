@@ -56,6 +56,26 @@ public class VisitorTests
 	}
 
 	[Fact]
+	public void AddVisitorForTheOneSpecialCustomerShowsOnlyTheNewVisitorsNotes()
+	{
+		using var harness = AppHarness.Imported();
+		App.mp.m_szName = "DraraLix (Hull) Ltd";
+		harness.Tap("btnVisitorIn");
+		Assert.Equal(new[] { "<Select Visitor>", "<Not in List>" }, harness.Find<Picker>("cbVisitors").Items);
+		harness.Pick("cbVisitors", "<Not in List>");
+		harness.Type("tbSurname", "White");
+		harness.Type("tbFirstName", "Hannah");
+		harness.Type("tbOrganisation", "Hull Plumbing");
+		harness.Pick("cbVisiting", "Bob Jones");
+		harness.Tap("btnSave");
+
+		Assert.Equal(new[] { "<Select Visitor>", "<Not in List>", "White, Hannah" }, harness.Find<Picker>("cbVisitors").Items);
+		Assert.StartsWith("Name: White, Hannah\r\nOrganisation: Hull Plumbing\r\n", Notes(harness));
+		harness.Tap("btnSave");
+		Assert.Equal(new[] { "3", "In", "2" }, harness.Query("select VisitorID, Direction, EmpID from visitor_clockings").Single());
+	}
+
+	[Fact]
 	public void VisitorOutLogsTheDeparture()
 	{
 		using var harness = AppHarness.Imported();

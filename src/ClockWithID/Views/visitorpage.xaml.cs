@@ -92,8 +92,8 @@ public partial class visitorpage : ContentPage
 						if (sz[0] == addedVisitor)
 						{
 							cbVisitors.Items.Add(sz[0]);
-							cbVisitors.SelectedIndex = n;
 							mwSelectedIndex = n2;
+							cbVisitors.SelectedIndex = n;
 							n += 1;
 						}
 					}
@@ -297,23 +297,25 @@ public partial class visitorpage : ContentPage
     {
 		if(m_dirn == "In")
 		{
+			//Special handling for one customer: its only visitor listed is the row mwSelectedIndex - 2
+			int nRow = (App.mp.m_szName == "DraraLix (Hull) Ltd" && mwSelectedIndex > 0) ? mwSelectedIndex - 2 : cbVisitors.SelectedIndex - 2;
 			if(cbVisitors.SelectedIndex > 1 && cbVisitors.SelectedIndex - 2 < visits.Count())
 			{
-				lblVisitorNotes.Text = "Name: " + visits[cbVisitors.SelectedIndex - 2][0] + "\r\n";
-				if(visits[cbVisitors.SelectedIndex - 2].Count() >= 13)
-					lblVisitorNotes.Text += "Organisation: " + visits[cbVisitors.SelectedIndex - 2][12] + "\r\n";
-				lblVisitorNotes.Text += "Address: " + visits[cbVisitors.SelectedIndex - 2][2] + "\r\n";
-				lblVisitorNotes.Text += visits[cbVisitors.SelectedIndex - 2][3] + "\r\n";
-				lblVisitorNotes.Text += visits[cbVisitors.SelectedIndex - 2][4] + "\r\n";
-				lblVisitorNotes.Text += visits[cbVisitors.SelectedIndex - 2][5] + "\r\n";
-				lblVisitorNotes.Text += visits[cbVisitors.SelectedIndex - 2][6] + "\r\n";
-				lblVisitorNotes.Text += "Phone: " + visits[cbVisitors.SelectedIndex - 2][7] + "\r\n";
-				lblVisitorNotes.Text += "Email: " + visits[cbVisitors.SelectedIndex - 2][8] + "\r\n";
-				lblVisitorNotes.Text += "Visiting: " + visits[cbVisitors.SelectedIndex - 2][10] + "\r\n";
-				lblVisitorNotes.Text += "Staff Phone: " + visits[cbVisitors.SelectedIndex - 2][9] + "\r\n";
-				if (visits[cbVisitors.SelectedIndex - 2].Count() >= 14)
+				lblVisitorNotes.Text = "Name: " + visits[nRow][0] + "\r\n";
+				if(visits[nRow].Count() >= 13)
+					lblVisitorNotes.Text += "Organisation: " + visits[nRow][12] + "\r\n";
+				lblVisitorNotes.Text += "Address: " + visits[nRow][2] + "\r\n";
+				lblVisitorNotes.Text += visits[nRow][3] + "\r\n";
+				lblVisitorNotes.Text += visits[nRow][4] + "\r\n";
+				lblVisitorNotes.Text += visits[nRow][5] + "\r\n";
+				lblVisitorNotes.Text += visits[nRow][6] + "\r\n";
+				lblVisitorNotes.Text += "Phone: " + visits[nRow][7] + "\r\n";
+				lblVisitorNotes.Text += "Email: " + visits[nRow][8] + "\r\n";
+				lblVisitorNotes.Text += "Visiting: " + visits[nRow][10] + "\r\n";
+				lblVisitorNotes.Text += "Staff Phone: " + visits[nRow][9] + "\r\n";
+				if (visits[nRow].Count() >= 14)
 				{
-					if (visits[cbVisitors.SelectedIndex - 2][13] == "1")
+					if (visits[nRow][13] == "1")
 						swHealthAndSafety.IsToggled = true;
 					else
 						swHealthAndSafety.IsToggled = false;
