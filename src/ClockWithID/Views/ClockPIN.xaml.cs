@@ -86,6 +86,7 @@ public partial class ClockPIN : ContentPage
                         {
                             await Navigation.PushAsync(new clockingconfirm(szText, m_dirn, audioManager));
                             found = true;
+                            break;
                         }
                     }
                 }

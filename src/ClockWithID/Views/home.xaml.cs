@@ -185,6 +185,7 @@ public partial class home : ContentPage
                                 return;
                             }
                             await Navigation.PushAsync(new clockingconfirm(item[4], dirn, AudioManager.Current));
+                            break;
                         }
                     }
                 }
@@ -203,6 +204,7 @@ public partial class home : ContentPage
                         }
 
                         await Navigation.PushAsync(new ClockPIN("Enter Employee ID", item[4], dirn, AudioManager.Current));
+                        break;
                     }
                 }
             }
