@@ -57,6 +57,10 @@ public class ClockingTests
 		harness.Tap("btnLogin");
 		Assert.Equal("Clocking Saved (2)", Message(harness));
 		Assert.Equal(2, Preferences.Default.Get("FailData", "").Split("+++", StringSplitOptions.RemoveEmptyEntries).Length);
+		harness.Start();
+		Clock(harness, "Ann Smith", "btnClockIn", "1001");
+		harness.Tap("btnLogin");
+		Assert.Equal("Clocking Saved (3)", Message(harness));
 
 		harness.StartServer();
 		Clock(harness, "Carol Brown", "btnClockIn", "1003");
@@ -65,7 +69,7 @@ public class ClockingTests
 
 		Assert.Equal("Clocking Saved", Message(harness));
 		Assert.Equal("", Preferences.Default.Get("FailData", ""));
-		Assert.Equal(new[] { "1003", "1001", "1002" }, harness.Query("select ButtonID from clockings order by ID").Select(row => row[0]));
+		Assert.Equal(new[] { "1003", "1001", "1002", "1001" }, harness.Query("select ButtonID from clockings order by ID").Select(row => row[0]));
 	}
 
 	[Fact]

@@ -174,6 +174,7 @@ public partial class clockingconfirm : ContentPage
 
     public bool HandleClockFail(FailData fd)
     {
+        App.mp.LoadFailData();
         App.fds.Add(fd);
         App.mp.SaveFailData();
         App.SetMainPage();
