@@ -9,6 +9,17 @@ public class VisitorTests
 {
 	static string Notes(AppHarness harness) => harness.Find<Label>("lblVisitorNotes").Text;
 
+	// Visitor In: "<Not in List>", then the add page filled in for Hannah White of Hull Plumbing and saved.
+	static void AddHannahWhite(AppHarness harness, string visiting)
+	{
+		harness.Pick("cbVisitors", "<Not in List>");
+		harness.Type("tbSurname", "White");
+		harness.Type("tbFirstName", "Hannah");
+		harness.Type("tbOrganisation", "Hull Plumbing");
+		harness.Pick("cbVisiting", visiting);
+		harness.Tap("btnSave");
+	}
+
 	[Fact]
 	public void VisitorInLogsTheArrivalWithHealthAndSafety()
 	{
@@ -62,12 +73,7 @@ public class VisitorTests
 		App.mp.m_szName = "DraraLix (Hull) Ltd";
 		harness.Tap("btnVisitorIn");
 		Assert.Equal(new[] { "<Select Visitor>", "<Not in List>" }, harness.Find<Picker>("cbVisitors").Items);
-		harness.Pick("cbVisitors", "<Not in List>");
-		harness.Type("tbSurname", "White");
-		harness.Type("tbFirstName", "Hannah");
-		harness.Type("tbOrganisation", "Hull Plumbing");
-		harness.Pick("cbVisiting", "Bob Jones");
-		harness.Tap("btnSave");
+		AddHannahWhite(harness, "Bob Jones");
 
 		Assert.Equal(new[] { "<Select Visitor>", "<Not in List>", "White, Hannah" }, harness.Find<Picker>("cbVisitors").Items);
 		Assert.StartsWith("Name: White, Hannah\r\nOrganisation: Hull Plumbing\r\n", Notes(harness));
@@ -117,12 +123,7 @@ public class VisitorTests
 			Assert.Equal(version == "1036" || version == "1035", Notes(harness).Contains("Organisation: Acme Supplies"));
 			Assert.Equal(version == "1036", harness.Find<Switch>("swHealthAndSafety").IsToggled);
 
-			harness.Pick("cbVisitors", "<Not in List>");
-			harness.Type("tbSurname", "White");
-			harness.Type("tbFirstName", "Hannah");
-			harness.Type("tbOrganisation", "Hull Plumbing");
-			harness.Pick("cbVisiting", "Ann Smith");
-			harness.Tap("btnSave");
+			AddHannahWhite(harness, "Ann Smith");
 			harness.Tap("btnSave");
 
 			Assert.Contains("Alert: Visitor: Arrival Logged", harness.Output);
