@@ -14,7 +14,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
-using LegacyApplication = Microsoft.Maui.Controls.Application;
 namespace ClockWithID;
 
 public partial class App : Application
@@ -59,52 +58,52 @@ public partial class App : Application
         InitializeComponent();
         if (!Preferences.Default.ContainsKey("IPAddress"))
         {
-            if(LegacyApplication.Current.Properties.ContainsKey("Ver"))
-                Preferences.Set("Ver", (string)LegacyApplication.Current.Properties["Ver"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Areas"))
-                Preferences.Set("Areas", (string)LegacyApplication.Current.Properties["Areas"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("WorkGroups"))
-                Preferences.Set("WorkGroups", (string)LegacyApplication.Current.Properties["WorkGroups"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("IPAddress"))
-                Preferences.Set("IPAddress", (string)LegacyApplication.Current.Properties["IPAddress"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("User"))
-                Preferences.Set("User", (string)LegacyApplication.Current.Properties["User"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Project"))
-                Preferences.Set("Project", (string)LegacyApplication.Current.Properties["Project"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("PIN"))
-                Preferences.Set("PIN", (string)LegacyApplication.Current.Properties["PIN"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Unit"))
-                Preferences.Set("Unit", (string)LegacyApplication.Current.Properties["Unit"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Client"))
-                Preferences.Set("Client", (string)LegacyApplication.Current.Properties["Client"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Method"))
-                Preferences.Set("Method", (string)LegacyApplication.Current.Properties["Method"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Break"))
-                Preferences.Set("Break", (string)LegacyApplication.Current.Properties["Break"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Filter"))
-                Preferences.Set("Filter", (string)LegacyApplication.Current.Properties["Filter"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Name"))
-                Preferences.Set("Name", (string)LegacyApplication.Current.Properties["Name"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Colour"))
-                Preferences.Set("Colour", (string)LegacyApplication.Current.Properties["Colour"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("InColour"))
-                Preferences.Set("InColour", (string)LegacyApplication.Current.Properties["InColour"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("OutColour"))
-                Preferences.Set("OutColour", (string)LegacyApplication.Current.Properties["OutColour"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("FrontText"))
-                Preferences.Set("FrontText", (string)LegacyApplication.Current.Properties["FrontText"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Sound"))
-                Preferences.Set("Sound", (string)LegacyApplication.Current.Properties["Sound"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("DirectionCheck"))
-                Preferences.Set("DirectionCheck", (string)LegacyApplication.Current.Properties["DirectionCheck"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Visitor"))
-                Preferences.Set("Visitor", (string)LegacyApplication.Current.Properties["Visitor"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Image"))
-                Preferences.Set("Image", (string)LegacyApplication.Current.Properties["Image"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("FrontImage"))
-                Preferences.Set("FrontImage", (string)LegacyApplication.Current.Properties["FrontImage"]);
-            if(LegacyApplication.Current.Properties.ContainsKey("Employees"))
-                Preferences.Set("Employees", (string)LegacyApplication.Current.Properties["Employees"]);
+            if(Application.Current.Properties.ContainsKey("Ver"))
+                Preferences.Set("Ver", (string)Application.Current.Properties["Ver"]);
+            if(Application.Current.Properties.ContainsKey("Areas"))
+                Preferences.Set("Areas", (string)Application.Current.Properties["Areas"]);
+            if(Application.Current.Properties.ContainsKey("WorkGroups"))
+                Preferences.Set("WorkGroups", (string)Application.Current.Properties["WorkGroups"]);
+            if(Application.Current.Properties.ContainsKey("IPAddress"))
+                Preferences.Set("IPAddress", (string)Application.Current.Properties["IPAddress"]);
+            if(Application.Current.Properties.ContainsKey("User"))
+                Preferences.Set("User", (string)Application.Current.Properties["User"]);
+            if(Application.Current.Properties.ContainsKey("Project"))
+                Preferences.Set("Project", (string)Application.Current.Properties["Project"]);
+            if(Application.Current.Properties.ContainsKey("PIN"))
+                Preferences.Set("PIN", (string)Application.Current.Properties["PIN"]);
+            if(Application.Current.Properties.ContainsKey("Unit"))
+                Preferences.Set("Unit", (string)Application.Current.Properties["Unit"]);
+            if(Application.Current.Properties.ContainsKey("Client"))
+                Preferences.Set("Client", (string)Application.Current.Properties["Client"]);
+            if(Application.Current.Properties.ContainsKey("Method"))
+                Preferences.Set("Method", (string)Application.Current.Properties["Method"]);
+            if(Application.Current.Properties.ContainsKey("Break"))
+                Preferences.Set("Break", (string)Application.Current.Properties["Break"]);
+            if(Application.Current.Properties.ContainsKey("Filter"))
+                Preferences.Set("Filter", (string)Application.Current.Properties["Filter"]);
+            if(Application.Current.Properties.ContainsKey("Name"))
+                Preferences.Set("Name", (string)Application.Current.Properties["Name"]);
+            if(Application.Current.Properties.ContainsKey("Colour"))
+                Preferences.Set("Colour", (string)Application.Current.Properties["Colour"]);
+            if(Application.Current.Properties.ContainsKey("InColour"))
+                Preferences.Set("InColour", (string)Application.Current.Properties["InColour"]);
+            if(Application.Current.Properties.ContainsKey("OutColour"))
+                Preferences.Set("OutColour", (string)Application.Current.Properties["OutColour"]);
+            if(Application.Current.Properties.ContainsKey("FrontText"))
+                Preferences.Set("FrontText", (string)Application.Current.Properties["FrontText"]);
+            if(Application.Current.Properties.ContainsKey("Sound"))
+                Preferences.Set("Sound", (string)Application.Current.Properties["Sound"]);
+            if(Application.Current.Properties.ContainsKey("DirectionCheck"))
+                Preferences.Set("DirectionCheck", (string)Application.Current.Properties["DirectionCheck"]);
+            if(Application.Current.Properties.ContainsKey("Visitor"))
+                Preferences.Set("Visitor", (string)Application.Current.Properties["Visitor"]);
+            if(Application.Current.Properties.ContainsKey("Image"))
+                Preferences.Set("Image", (string)Application.Current.Properties["Image"]);
+            if(Application.Current.Properties.ContainsKey("FrontImage"))
+                Preferences.Set("FrontImage", (string)Application.Current.Properties["FrontImage"]);
+            if(Application.Current.Properties.ContainsKey("Employees"))
+                Preferences.Set("Employees", (string)Application.Current.Properties["Employees"]);
         }
         if (Preferences.Default.ContainsKey("Ver"))
             m_szServiceVer = Preferences.Default.Get<string>("Ver", "");
@@ -192,7 +191,7 @@ public partial class App : Application
     {
 		if (DeviceInfo.Platform == DevicePlatform.iOS)
 		{
-			var MainPage = LegacyApplication.Current;
+			var app = Application.Current;
 
 			var tabs = new TabbedPage();
 			tabs.Children.Add(new NavigationPage(new home()) { Title = "Home", IconImageSource = "tab_feed.png" });
@@ -200,11 +199,11 @@ public partial class App : Application
 
 			tabs.BarBackgroundColor = Colors.White;
 
-			MainPage.MainPage = tabs;
+			app.MainPage = tabs;
 		}
 		else
 		{
-			var MainPage = LegacyApplication.Current;
+			var app = Application.Current;
 
 			var tabs = new TabbedPage();
 			tabs.Children.Add(new NavigationPage(new home()) { Title = "Home", IconImageSource = "tab_feed.png" });
@@ -212,7 +211,7 @@ public partial class App : Application
 
 			tabs.BarBackgroundColor = Color.FromArgb(mp.m_szColour);
 
-			MainPage.MainPage = tabs;
+			app.MainPage = tabs;
 		}
     }
     public string Decrypt(string szInput)
