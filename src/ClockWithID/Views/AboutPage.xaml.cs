@@ -74,17 +74,17 @@ namespace ClockWithID.Views
         }
         public bool HandleVer(string szIn)
         {
-            int n1b;
+            int nStart;
 
             if (szIn != null)
             {
-                n1b = szIn.IndexOf(";;;");
-                if (n1b >= 0)
+                nStart = szIn.IndexOf(";;;");
+                if (nStart >= 0)
                 {
-                    int n1e2 = szIn.IndexOf(";;;", n1b + 3);
-                    if (n1e2 >= 0)
+                    int nEnd = szIn.IndexOf(";;;", nStart + 3);
+                    if (nEnd >= 0)
                     {
-                        szIn = szIn.Substring(n1b + 3, n1e2 - n1b - 3);
+                        szIn = szIn.Substring(nStart + 3, nEnd - nStart - 3);
 
                         App.mp.m_szServiceVer = szIn;
                         Preferences.Default.Set("Ver", App.mp.m_szServiceVer);

@@ -222,15 +222,15 @@ public partial class import : ContentPage
             response = await request.GetResponseAsync();
             dataStream = response.GetResponseStream();
             reader = new StreamReader(dataStream);
-            string szWA = reader.ReadToEnd();
+            string szRetStr = reader.ReadToEnd();
             string szReply = "";
-            int nStart = szWA.IndexOf(";;;", 0);
+            int nStart = szRetStr.IndexOf(";;;", 0);
             if (nStart != -1)
             {
-                int nEnd = szWA.IndexOf(";;;", nStart + 3);
+                int nEnd = szRetStr.IndexOf(";;;", nStart + 3);
                 if (nEnd != -1)
                 {
-                    szReply = szWA.Substring(nStart + 3, nEnd - nStart - 3);
+                    szReply = szRetStr.Substring(nStart + 3, nEnd - nStart - 3);
                 }
                 else
                 {
