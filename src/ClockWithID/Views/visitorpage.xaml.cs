@@ -15,7 +15,7 @@ namespace ClockWithID.Views;
 public partial class visitorpage : ContentPage
 {
 	private string[][] visits;
-	private int mwSelectedIndex;
+	private int m_nAddedVisitorIndex;
 	private string m_dirn = "In";
 	public string addedVisitor = "";
 	public visitorpage(string dirn)
@@ -67,7 +67,7 @@ public partial class visitorpage : ContentPage
 	{
 		if(szIn != null)
 		{
-			mwSelectedIndex = 0;
+			m_nAddedVisitorIndex = 0;
 			cbVisitors.Items.Clear();
 			cbVisitors.Items.Add("<Select Visitor>");
 			if(m_dirn == "In")
@@ -92,7 +92,7 @@ public partial class visitorpage : ContentPage
 						if (sz[0] == addedVisitor)
 						{
 							cbVisitors.Items.Add(sz[0]);
-							mwSelectedIndex = n2;
+							m_nAddedVisitorIndex = n2;
 							cbVisitors.SelectedIndex = n;
 							n += 1;
 						}
@@ -134,10 +134,10 @@ public partial class visitorpage : ContentPage
 			//Special handling for one customer
 			if (App.mp.m_szName == "DraraLix (Hull) Ltd")
 			{
-				if (mwSelectedIndex > 0)
+				if (m_nAddedVisitorIndex > 0)
 				{
-					vid = visits[mwSelectedIndex - 2][1];
-					eid = visits[mwSelectedIndex - 2][11];
+					vid = visits[m_nAddedVisitorIndex - 2][1];
+					eid = visits[m_nAddedVisitorIndex - 2][11];
 				}
 				else
 				{
@@ -162,10 +162,10 @@ public partial class visitorpage : ContentPage
 			//Special handling for one customer
 			if (App.mp.m_szName == "DraraLix (Hull) Ltd")
 			{
-				if (mwSelectedIndex > 0)
+				if (m_nAddedVisitorIndex > 0)
 				{
-					vid = visits[mwSelectedIndex - 1][1];
-					eid = visits[mwSelectedIndex - 1][11];
+					vid = visits[m_nAddedVisitorIndex - 1][1];
+					eid = visits[m_nAddedVisitorIndex - 1][11];
 				}
 				else
 				{
@@ -297,8 +297,8 @@ public partial class visitorpage : ContentPage
     {
 		if(m_dirn == "In")
 		{
-			//Special handling for one customer: its only visitor listed is the row mwSelectedIndex - 2
-			int nRow = (App.mp.m_szName == "DraraLix (Hull) Ltd" && mwSelectedIndex > 0) ? mwSelectedIndex - 2 : cbVisitors.SelectedIndex - 2;
+			//Special handling for one customer: its only visitor listed is the row m_nAddedVisitorIndex - 2
+			int nRow = (App.mp.m_szName == "DraraLix (Hull) Ltd" && m_nAddedVisitorIndex > 0) ? m_nAddedVisitorIndex - 2 : cbVisitors.SelectedIndex - 2;
 			if(cbVisitors.SelectedIndex > 1 && cbVisitors.SelectedIndex - 2 < visits.Count())
 			{
 				lblVisitorNotes.Text = "Name: " + visits[nRow][0] + "\r\n";
