@@ -132,17 +132,17 @@ public partial class areas : ContentPage
                     }
                     mySW.Toggled += (sender, args) =>
                     {
-                        Boolean bFlag = true;
+                        Boolean bNotFound = true;
                         for(int ptr=0; ptr < App.mp.selectedAreas.Count; ptr++)
                         {
                             if(App.mp.selectedAreas[ptr] == ((MySwitch)sender).szTag)
                             {
                                 App.mp.selectedAreas.RemoveAt(ptr);
-                                bFlag = false;
+                                bNotFound = false;
                                 break;
                             }
                         }
-                        if (bFlag)
+                        if (bNotFound)
                         {
                             App.mp.selectedAreas.Add(((MySwitch)sender).szTag);
                         }

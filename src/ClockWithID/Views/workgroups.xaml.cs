@@ -14,7 +14,7 @@ public class MySwitch : Switch
 public partial class workgroups : ContentPage
 {
 	
-	private string[][] szAreaRows;
+	private string[][] szWorkGroupRows;
 
 	public workgroups()
 	{
@@ -55,10 +55,10 @@ public partial class workgroups : ContentPage
 	{
 		if(szIn != null)
 		{
-			szAreaRows = App.mp.getReturnedRows(szIn);
-			if(szAreaRows.Length > 0)
+			szWorkGroupRows = App.mp.getReturnedRows(szIn);
+			if(szWorkGroupRows.Length > 0)
 			{
-				int nexrow = 1;
+				int nextRow = 1;
 				Grid grid = new Grid
 				{
 					Margin = new Thickness(0),
@@ -107,7 +107,7 @@ public partial class workgroups : ContentPage
 				//
 				// Add data rows.
 				//
-				foreach (var row in szAreaRows)
+				foreach (var row in szWorkGroupRows)
 				{
 					RowDefinition row2 = new RowDefinition { Height = new GridLength(1, GridUnitType.Auto) };
 					grid.RowDefinitions.Add(row2);
@@ -139,7 +139,7 @@ public partial class workgroups : ContentPage
 							cellView.Children.Add(cellBorder);
 							grid.Children.Add(cellView);
 
-							Grid.SetRow(cellView, nexrow);
+							Grid.SetRow(cellView, nextRow);
 							Grid.SetColumn(cellView, col);
 						}
 						col++;
@@ -148,45 +148,45 @@ public partial class workgroups : ContentPage
 					var switchCell = new StackLayout();
 					MySwitch sw = new MySwitch();
 					sw.szTag = row[0];
-					foreach(string xx in App.mp.selectedWorkGroups)
+					foreach(string entry in App.mp.selectedWorkGroups)
 					{
-						if(xx == row[0])
+						if(entry == row[0])
 							sw.IsToggled = true;
 					}
 					sw.Toggled += (sender, args) =>
 					{
-						Boolean fail = true;
+						Boolean bNotFound = true;
 						for (int i = 0; i < App.mp.selectedWorkGroups.Count; i++)
 						{
 							if(App.mp.selectedWorkGroups[i] == ((MySwitch)sender).szTag)
 							{
 								App.mp.selectedWorkGroups.RemoveAt(i);
-								fail = false;
+								bNotFound = false;
 								break;
 							}
 						}
-						if(fail == true)	// Not found so add it.
+						if(bNotFound == true)	// Not found so add it.
 							App.mp.selectedWorkGroups.Add(((MySwitch)sender).szTag);
 
 						//
 						// Set pref.
 						//
-						string cc = "";
-						foreach(string zz in App.mp.selectedWorkGroups)
+						string szSet = "";
+						foreach(string entry in App.mp.selectedWorkGroups)
 						{
-							cc += zz + ";;;";
+							szSet += entry + ";;;";
 						}
-						Microsoft.Maui.Storage.Preferences.Default.Set("WorkGroups", cc);
+						Microsoft.Maui.Storage.Preferences.Default.Set("WorkGroups", szSet);
 					};
 
 					switchCell.Children.Add(sw);
 					grid.Children.Add(switchCell);
 
-					Grid.SetRow(switchCell, nexrow);
+					Grid.SetRow(switchCell, nextRow);
 					Grid.SetColumn(switchCell, col);
 					col++;
 
-					nexrow++;
+					nextRow++;
 				}
 
 				grid.BatchCommit();
