@@ -220,8 +220,8 @@ public partial class App : Application
         byte[] bytearray = new byte[szInput.Length / 2];
         for (int i = 0; i < szInput.Length / 2; i++)
         {
-            UInt32 val = (UInt32)szInput[i * 2];
-            UInt32 val2 = (UInt32)szInput[i * 2 + 1];
+            UInt32 val = szInput[i * 2];
+            UInt32 val2 = szInput[i * 2 + 1];
             UInt32 i1 = 0;
             if (val >= 'A' && val <= 'F')
                 i1 = ((val - 'A') + 10) * 16;
@@ -244,9 +244,8 @@ public partial class App : Application
             aesAlg.Padding = PaddingMode.Zeros;
             aesAlg.Key = Encoding.UTF8.GetBytes(szKey);
             byte[] iv = new byte[16];
-            MemoryStream msDecrypt = new MemoryStream(bytearray);
             ICryptoTransform decryptor = aesAlg.CreateDecryptor(aesAlg.Key, iv);
-            using (MemoryStream memoryStream = msDecrypt)
+            using (MemoryStream memoryStream = new MemoryStream(bytearray))
             {
                 using (CryptoStream csDecrypt = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                 {
@@ -263,7 +262,7 @@ public partial class App : Application
         string Base64String = "";
         try
         {
-            int DataLength = (((int)(Data.Length / 32)) * 32) + 32;
+            int DataLength = ((Data.Length / 32) * 32) + 32;
 
             byte[] InputBuffer;
 
