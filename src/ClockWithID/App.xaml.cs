@@ -259,7 +259,7 @@ public partial class App : Application
     }
     public static string Encrypt(string Data)
     {
-        string Base64String = "";
+        string HexString = "";
         try
         {
             int DataLength = ((Data.Length / 32) * 32) + 32;
@@ -302,12 +302,12 @@ public partial class App : Application
                 chaHex[i * 2] = j.ToString("X2")[0];
                 chaHex[i * 2 + 1] = j.ToString("X2")[1];
             }
-            Base64String = new string(chaHex);
+            HexString = new string(chaHex);
         }
         catch (System.Exception)
         {
         }
-        return Base64String;
+        return HexString;
     }
     public byte[] StringToAscii(string s)
     {
