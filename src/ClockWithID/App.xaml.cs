@@ -396,7 +396,7 @@ public partial class App : Application
         int nPos = 0;
         int nStart = 0;
         int nCount = 0;
-        int nRows = 1;
+        int nColumns = 1;
         while ((nPos = szResponse.IndexOf(";;;", nStart)) != -1)
         {
             string szRow = szResponse.Substring(nStart, nPos - nStart);
@@ -407,7 +407,7 @@ public partial class App : Application
                 while ((nPos2 = szRow.IndexOf(":::", nStart2)) != -1)
                 {
                     nStart2 = nPos2 + 3;
-                    nRows++;
+                    nColumns++;
                 }
             }
             nStart = nPos + 3;
@@ -423,7 +423,7 @@ public partial class App : Application
             int nPos2 = 0;
             int nStart2 = 0;
             int nColCount = 0;
-            string[] row = new string[nRows];
+            string[] row = new string[nColumns];
             while ((nPos2 = szRow.IndexOf(":::", nStart2)) != -1)
             {
                 string szData = szRow.Substring(nStart2, nPos2 - nStart2);
