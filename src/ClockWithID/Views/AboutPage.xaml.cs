@@ -95,7 +95,7 @@ namespace ClockWithID.Views
         }
         public void UpdatePickers(Page pg)
         {
-            string szIn = "", szWhere = "";
+            string szIn = "", szSQL = "";
 
             App.mp.CallServerFunctionRetry("GetVersion", false, HandleVer, HandleFail, true, pg);
             if (App.mp.m_nFilter == 2)
@@ -112,17 +112,17 @@ namespace ClockWithID.Views
                     szIn += "'" + str?.Replace("'", "''") + "',";
                 }
             }
-            szWhere = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 order by CARERSSurname, CARERSFirstName ";
+            szSQL = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 order by CARERSSurname, CARERSFirstName ";
             if (szIn.Length > 0)
             {
                 szIn = szIn.Substring(0, szIn.Length - 1);
-                szWhere = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 and (Exists(select 1 from TEMPLATE_20119 where TEMPLATE_20119.CarerAreasRefId=TEMPLATE_1006.DOC_ID And TEMPLATE_20119.CarerAreasDescription in ("+szIn+"))) order by CARERSSurname, CARERSFirstName ";
+                szSQL = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 and (Exists(select 1 from TEMPLATE_20119 where TEMPLATE_20119.CarerAreasRefId=TEMPLATE_1006.DOC_ID And TEMPLATE_20119.CarerAreasDescription in ("+szIn+"))) order by CARERSSurname, CARERSFirstName ";
                 if (App.mp.m_nFilter == 2)
                 {
-                    szWhere = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 and (Exists(select 1 from TEMPLATE_50000, TEMPLATE_30002 where TEMPLATE_50000.GroupMemberNameRef=TEMPLATE_1006.DOC_ID And TEMPLATE_50000.GroupMemberRefId=TEMPLATE_30002.DOC_ID and TEMPLATE_30002.GroupDescDescription in (" + szIn + "))) order by CARERSSurname, CARERSFirstName ";
+                    szSQL = "select DOC_ID, CARERSSurname, CARERSFirstName, CARERSPOVA, CARERSOnlineID from template_1006 where CARERSFormerResident=0 and DOC_ID>0 and (Exists(select 1 from TEMPLATE_50000, TEMPLATE_30002 where TEMPLATE_50000.GroupMemberNameRef=TEMPLATE_1006.DOC_ID And TEMPLATE_50000.GroupMemberRefId=TEMPLATE_30002.DOC_ID and TEMPLATE_30002.GroupDescDescription in (" + szIn + "))) order by CARERSSurname, CARERSFirstName ";
                 }
             }
-            App.mp.CallServerFunctionRetry("GetSQLData?TID=1006&szSQL=" + App.Encrypt(szWhere), false, HandleReturn1006, HandleFail, true,pg);
+            App.mp.CallServerFunctionRetry("GetSQLData?TID=1006&szSQL=" + App.Encrypt(szSQL), false, HandleReturn1006, HandleFail, true,pg);
 
         }
         public bool HandleFail(FailData fd)
