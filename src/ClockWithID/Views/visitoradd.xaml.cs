@@ -48,7 +48,6 @@ public partial class visitoradd : ContentPage
         {
             if (App.mp.Int32Parse(App.mp.m_szServiceVer) > 1034)
             {
-                // Adjust the index to match your array index
                 App.mp.CallServerFunctionRetry("WindowsCENewVisitorData3?surname=" +
                     App.Encrypt(tbSurname.Text) +
                     "&firstname=" + App.Encrypt(tbFirstName.Text) +
@@ -59,7 +58,6 @@ public partial class visitoradd : ContentPage
             }
             else if (App.mp.Int32Parse(App.mp.m_szServiceVer) > 1031)
             {
-                // Adjust the index to match your array index
                 App.mp.CallServerFunctionRetry("WindowsCENewVisitorData2?surname=" +
                     App.Encrypt(tbSurname.Text) +
                     "&firstname=" + App.Encrypt(tbFirstName.Text) +
@@ -70,7 +68,6 @@ public partial class visitoradd : ContentPage
             }
             else
             {
-                // Adjust the index to match your array index
                 App.mp.CallServerFunctionRetry("WindowsCENewVisitorData?surname=" +
                     App.Encrypt(tbSurname.Text) +
                     "&firstname=" + App.Encrypt(tbFirstName.Text) +
